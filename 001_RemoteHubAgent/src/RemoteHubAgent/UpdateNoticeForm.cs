@@ -1,0 +1,11 @@
+using System.Windows.Forms;
+
+namespace RemoteHubAgent
+{
+    sealed class UpdateNoticeForm : Form
+    {
+        public UpdateNoticeForm()
+        {
+        }
+    }
+}
