@@ -2,7 +2,8 @@
 // this project. It answers the protocol of ../shared/DESIGN.md on System.Net.HttpListener, keeps
 // its state in memory (one account, one organization "Pilot", devices made by an Agent's first
 // heartbeat), relays sessions between the viewer and the Agent and serves a releases folder
-// under /downloads/.
+// under /downloads/. A poll hands on what the Agent sent since the last one: the batches'
+// metadata in order, their bytes joined, and the file responses.
 using System;
 using System.Collections.Generic;
 using System.IO;

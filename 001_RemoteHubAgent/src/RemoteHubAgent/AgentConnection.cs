@@ -31,7 +31,11 @@ namespace RemoteHubAgent
         internal readonly string Server;
         volatile bool stopped, disconnectRequested;
         volatile string session;
-        bool online;
+        /// <summary>
+        /// Null until the first heartbeat; the status changes only when this does, so an end
+        /// message stays until the server is lost or back.
+        /// </summary>
+        bool? online;
         VideoEngine engine;
         /// <summary>
         /// The status text (untranslated) and whether a session is active.
@@ -77,7 +81,11 @@ namespace RemoteHubAgent
                 if (session != null && schedule.InputDue) Input();
                 if (session != null && schedule.MetadataDue) Metadata();
             }
-            catch (WebException) { EndSession("Connection lost — control stopped"); }
+            catch (WebException)
+            {
+                EndSession("Connection lost — control stopped");
+                online = false;
+            }
         }
         void Heartbeat()
         {
@@ -90,13 +98,13 @@ namespace RemoteHubAgent
             }
             catch (WebException)
             {
-                online = false;
                 if (session != null) EndSession("Connection lost — control stopped");
-                else Report("Connecting to " + Server, false);
+                else if (online != false) Report("Connecting to " + Server, false);
+                online = false;
                 return;
             }
             if (session == null && reply.session != null) StartSession(reply.session, reply.quality);
-            else if (!online && session == null) Report("Online — waiting for connection request", false);
+            else if (online != true && session == null) Report("Online — waiting for connection request", false);
             online = true;
         }
         void StartSession(string id, string quality)
