@@ -181,7 +181,7 @@ namespace RemoteHubAgent
             ReleaseInfo release;
             try { release = Updates.CheckAsync().Result; }
             catch (AggregateException) { return; }
-            if (ReleasePolicy.Newer(release.version, AgentBuildInfo.Version) && UpdateAvailable != null) UpdateAvailable(release);
+            if (ReleasePolicy.Newer(release.version, AgentBuildInfo.Version) && UpdateAvailable != null && !stopped) UpdateAvailable(release);
         }
         /// <summary>
         /// Ends the session here and tells the server; a server that cannot be reached learns it
@@ -204,7 +204,8 @@ namespace RemoteHubAgent
         }
         void Report(string text, bool active)
         {
-            if (Changed != null) Changed(text, active);
+            // Once the window has closed, nothing is reported to it.
+            if (Changed != null && !stopped) Changed(text, active);
         }
         T Post<T>(string path, object body)
         {
