@@ -20,6 +20,7 @@ public class SessionWindow : Window {
     private readonly DispatcherTimer timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
     private readonly TextBlock state = Ui.Text("", 16), stream = Ui.Text("", 13);
     private string session;
+    private Task<Dictionary<string, object>> opening;
     private bool polling;
     public bool IsEnded { get; private set; }
     public SessionWindow(Client client, Computer computer) {
@@ -37,18 +38,23 @@ public class SessionWindow : Window {
         L.Apply(this);
     }
     public Task ReconnectIfEnded() { return IsEnded ? Start() : Task.FromResult(0); }
-    public void ShutdownAndStop() { Stop(); Close(); }
+    /// <summary>
+    /// Waits a few seconds at most for the end's answer, so that a logout sent next comes after it.
+    /// </summary>
+    public void ShutdownAndStop() { Stop().Wait(TimeSpan.FromSeconds(3)); Close(); }
     private async Task Start() {
         IsEnded = false; session = null; state.Text = "מתחבר…"; stream.Text = "";
-        try { var reply = await client.Send<Dictionary<string, object>>("/api/sessions", new { id = computer.id }); session = Convert.ToString(reply["session"]); state.Text = "מחובר · " + Title; timer.Start(); }
+        try { opening = client.Send<Dictionary<string, object>>("/api/sessions", new { id = computer.id }); var reply = await opening; if (IsEnded) return; session = Convert.ToString(reply["session"]); state.Text = "מחובר · " + Title; timer.Start(); }
         catch (Exception e) { IsEnded = true; state.Text = e.Message; }
     }
     /// <summary>
-    /// Ends the session on the server once; the reply is not awaited, so closing never waits on it.
+    /// Ends the session on the server once, a session still being opened as soon as its id comes.
+    /// The task finishes when the end has been answered or has failed; closing does not wait on it.
     /// </summary>
-    private void Stop() {
-        timer.Stop(); if (IsEnded) return; IsEnded = true; state.Text = "החיבור הסתיים";
-        if (session != null) client.Send<Reply>("/api/sessions/end", new { session }).ContinueWith(t => t.Exception);
+    private Task Stop() {
+        timer.Stop(); if (IsEnded) return Task.FromResult(0); IsEnded = true; state.Text = "החיבור הסתיים";
+        string id = session; Task<Dictionary<string, object>> pending = opening; if (id == null && pending == null) return Task.FromResult(0);
+        return Task.Run(async () => await client.Send<Reply>("/api/sessions/end", new { session = id ?? Convert.ToString((await pending)["session"]) })).ContinueWith(t => t.Exception);
     }
     private async Task Poll() {
         if (polling || IsEnded || session == null) return; polling = true;

@@ -2,7 +2,8 @@
 // this project. It answers the protocol of ../shared/DESIGN.md on System.Net.HttpListener, keeps
 // its state in memory (one account, one organization "Pilot", devices made by an Agent's first
 // heartbeat), relays sessions between the viewer and the Agent and serves a releases folder
-// under /downloads/. A poll hands on what the Agent sent since the last one: the batches'
+// under /downloads/, and at /get/bundle, without sign-in, the Agent installer that
+// agent/latest.json names. A poll hands on what the Agent sent since the last one: the batches'
 // metadata in order, their bytes joined, and the file responses.
 using System;
 using System.Collections.Generic;
@@ -86,6 +87,7 @@ namespace ManagementServer
             try
             {
                 if (path.StartsWith("/downloads/")) bytes = File.ReadAllBytes(Path.Combine(releases, path.Substring(11)));
+                else if (path == "/get/bundle") bytes = Bundle(context, out status);
                 else
                 {
                     object reply;
@@ -100,9 +102,25 @@ namespace ManagementServer
                 bytes = Encoding.UTF8.GetBytes(json.Serialize(new { error = e.Message }));
                 context.Response.ContentType = "application/json";
             }
-            context.Response.StatusCode = status;
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            try
+            {
+                context.Response.StatusCode = status;
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+            // A client that hung up before its reply was written loses it; the others are served.
+            catch (Exception e) when (e is IOException || e is HttpListenerException || e is ObjectDisposedException) { }
+        }
+        /// <summary>
+        /// Sends the browser on to the installer that agent/latest.json names, its url relative
+        /// to that file; without that file the caller answers 404.
+        /// </summary>
+        byte[] Bundle(HttpListenerContext context, out int status)
+        {
+            var latest = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(releases, "agent", "latest.json")));
+            context.Response.RedirectLocation = new Uri(new Uri(context.Request.Url, "/downloads/agent/latest.json"), Text(latest, "url")).ToString();
+            status = 302;
+            return new byte[0];
         }
         object Answer(HttpListenerContext context, string path, string text)
         {

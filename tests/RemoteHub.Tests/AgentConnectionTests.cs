@@ -5,6 +5,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using RemoteHubAgent;
@@ -30,9 +33,9 @@ namespace RemoteHub.Tests
             TestServer.Until(() => connection.SessionActive, connection.Step);
             return session;
         }
-        AgentConnection Connection(Func<long> clock = null, string server = TestServer.Address)
+        AgentConnection Connection(string server = TestServer.Address)
         {
-            connection = new AgentConnection(server, device, clock);
+            connection = new AgentConnection(server, device);
             connection.Changed += (text, active) => statuses.Add(text);
             return connection;
         }
@@ -79,14 +82,15 @@ namespace RemoteHub.Tests
                 "REMOTE CONTROL ACTIVE — use Disconnect to stop", "Disconnected locally" }, statuses);
         }
         [Fact]
-        public void SlowUploadsRestartTheEngineAtFast()
+        public void BehindASlowLinkTheUploadsGoOnAndRestartTheEngineAtFast()
         {
-            long now = 0;
-            // Every reading of the clock is 400 ms on, so each upload's round trip is slow.
-            AgentConnection connection = Connection(() => now += 400);
-            Client viewer = TestServer.SignIn();
-            string session = Open(viewer, connection);
-            TestServer.Until(() => Batches(Poll(viewer, session)).Any(x => (int)x["width"] == 1280), connection.Step);
+            using (var link = new SlowLink())
+            {
+                AgentConnection connection = Connection(link.Address);
+                Client viewer = TestServer.SignIn();
+                string session = Open(viewer, connection);
+                TestServer.Until(() => Batches(Poll(viewer, session)).Any(x => (int)x["width"] == 1280), connection.Step, 30);
+            }
         }
         [Fact]
         public void AQualityFromTheInputReplyRestartsTheEngineAtThatProfile()
@@ -116,7 +120,7 @@ namespace RemoteHub.Tests
             using (var server = new ManagementServer.Server(address + "/", TestServer.Releases, TestServer.Email, TestServer.Password))
             {
                 server.Start();
-                AgentConnection connection = Connection(null, address);
+                AgentConnection connection = Connection(address);
                 Open(TestServer.SignIn(address), connection);
                 server.Dispose();
                 TestServer.Until(() => !connection.SessionActive, connection.Step);
@@ -139,6 +143,59 @@ namespace RemoteHub.Tests
             var entry = (Dictionary<string, object>)((IEnumerable)response["entries"]).Cast<object>().Single();
             Assert.Equal(new object[] { "notes.txt", false, 5 }, new[] { entry["name"], entry["isDirectory"], entry["size"] });
         }
+    }
+    /// <summary>
+    /// A link on this machine to the test server that hands on each chunk 400 ms after it came,
+    /// both ways, with no limit on throughput.
+    /// </summary>
+    sealed class SlowLink : IDisposable
+    {
+        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        internal SlowLink()
+        {
+            listener.Start();
+            Task.Run(async delegate
+            {
+                while (true)
+                {
+                    Socket agent;
+                    try { agent = await listener.AcceptSocketAsync(); }
+                    catch (ObjectDisposedException) { return; }
+                    var server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    server.Connect(new Uri(TestServer.Address).Host, new Uri(TestServer.Address).Port);
+                    Pump(agent, server);
+                    Pump(server, agent);
+                }
+            });
+        }
+        internal string Address { get { return "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port; } }
+        static void Pump(Socket from, Socket to)
+        {
+            var chunks = new System.Collections.Concurrent.BlockingCollection<Tuple<DateTime, byte[]>>();
+            Task.Run(delegate
+            {
+                var buffer = new byte[65536];
+                int read;
+                try { while ((read = from.Receive(buffer)) > 0) chunks.Add(Tuple.Create(DateTime.UtcNow.AddMilliseconds(400), buffer.Take(read).ToArray())); }
+                catch (SocketException) { }
+                chunks.CompleteAdding();
+            });
+            Task.Run(delegate
+            {
+                try
+                {
+                    foreach (Tuple<DateTime, byte[]> chunk in chunks.GetConsumingEnumerable())
+                    {
+                        TimeSpan wait = chunk.Item1 - DateTime.UtcNow;
+                        if (wait > TimeSpan.Zero) Thread.Sleep(wait);
+                        to.Send(chunk.Item2);
+                    }
+                    to.Shutdown(SocketShutdown.Send);
+                }
+                catch (SocketException) { }
+            });
+        }
+        public void Dispose() { listener.Stop(); }
     }
     [Collection("WinForms")]
     public class AgentUpdateTests
