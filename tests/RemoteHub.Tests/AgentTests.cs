@@ -104,12 +104,12 @@ namespace RemoteHub.Tests
                 Assert.Equal(first.Bottom + stack.Gap, button.Top);
                 Assert.Equal(button.Bottom + stack.Gap, nested.Top);
                 Assert.Equal(300, nested.Width);
-                Assert.Equal(inner.Bottom + nested.Gap, nested.Height);
+                Assert.Equal(inner.Bottom, nested.Height);
                 int height = stack.Height;
                 inner.Text = "one\ntwo\nthree";
-                Assert.Equal(inner.Bottom + nested.Gap, nested.Height);
+                Assert.Equal(inner.Bottom, nested.Height);
                 Assert.True(stack.Height > height);
-                Assert.Equal(nested.Bottom + stack.Gap, stack.Height);
+                Assert.Equal(nested.Bottom, stack.Height);
             }
         }
         [Fact]

@@ -89,9 +89,9 @@ namespace RemoteHubShared
                     child.SetBounds(Padding.Left, y, available, height);
                     y += height + Gap;
                 }
-                // The stack sizes itself to its content, which a parent stack reads after
-                // PerformLayout.
-                Height = y + Padding.Bottom;
+                // The stack sizes itself to its content, without the gap after the last row,
+                // which a parent stack reads after PerformLayout.
+                Height = Math.Max(Padding.Top, y - Gap) + Padding.Bottom;
             }
             finally { arranging = false; }
             base.OnLayout(e);
