@@ -528,10 +528,8 @@ public class MainWindow : Window {
             windowMenu.Items.Add(new Separator { Margin = new Thickness(8, 4, 8, 4) });
             if (activeSessions.Length == 0) { MenuItem none = StyledMenuItem("No remote sessions are open"); none.IsEnabled = false; windowMenu.Items.Add(none); }
             foreach (SessionWindow session in activeSessions) {
-                // A separate variable is captured per iteration for the click delegate.
-                SessionWindow target = session;
-                string title = string.IsNullOrWhiteSpace(target.Title) ? "Remote session" : target.Title;
-                windowMenu.Items.Add(ActionItem(title, delegate { target.Show(); target.WindowState = WindowState.Normal; target.Activate(); }));
+                string title = string.IsNullOrWhiteSpace(session.Title) ? "Remote session" : session.Title;
+                windowMenu.Items.Add(ActionItem(title, delegate { session.Show(); session.WindowState = WindowState.Normal; session.Activate(); }));
             }
         };
         menu.Items.Add(windowMenu);
