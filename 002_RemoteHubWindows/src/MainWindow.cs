@@ -205,7 +205,7 @@ public class MainWindow : Window {
         while (source != null && source != tree) {
             if (source is TreeViewItem item) return item.Tag is Computer ? item : null;
             if (source is Button) return null;
-            source = source is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(source) : System.Windows.LogicalTreeHelper.GetParent(source);
+            source = source is Visual ? VisualTreeHelper.GetParent(source) : LogicalTreeHelper.GetParent(source);
         }
         return null;
     }
@@ -220,8 +220,8 @@ public class MainWindow : Window {
     /// Depth-first search that returns the first descendant of type T, or null when there is none.
     /// </summary>
     private static T FindVisual<T>(DependencyObject root) where T : DependencyObject {
-        for (int i = 0; i < System.Windows.Media.VisualTreeHelper.GetChildrenCount(root); i++) {
-            DependencyObject child = System.Windows.Media.VisualTreeHelper.GetChild(root, i);
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++) {
+            DependencyObject child = VisualTreeHelper.GetChild(root, i);
             T found = child as T;
             if (found != null) return found;
             found = FindVisual<T>(child);
@@ -240,7 +240,7 @@ public class MainWindow : Window {
         // The scroll offset and the selected computer are captured before Items is cleared. The
         // old TreeViewItems are gone after that, and the selection is restored by matching
         // computer id.
-        var scroller = FindVisual<System.Windows.Controls.ScrollViewer>(tree);
+        var scroller = FindVisual<ScrollViewer>(tree);
         double offset = scroller == null ? 0 : scroller.VerticalOffset;
         var selected = Selected();
         string query = search.Text.Trim();
